@@ -4,6 +4,7 @@ using Torritix.TechHub.Common.PluginInterfaces.Analytics;
 using Torritix.TechHub.Sdk.Common.Identifiers;
 using Torritix.TechHub.Sdk.Common.Utilities.BaseClasses;
 using Torritix.TechHub.Sdk.Common.Utilities.Extensions;
+using Torritix.TechHub.DataManager.Interfaces;
 
 namespace Torritix.TechHub.Analytics.DataManager;
 

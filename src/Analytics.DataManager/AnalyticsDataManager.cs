@@ -27,6 +27,15 @@ using Torritix.TechHub.Sdk.Common.Utilities.Extensions;
 using Torritix.TechHub.Sdk.Common.Utilities.Helpers;
 using Torritix.TechHub.Sdk.Exceptions;
 using Torritix.TechHub.Sdk.Metadata;
+using Torritix.Client.Framework.Common.Configurations;
+using Torritix.TechHub.Analytics.DataManager.Model;
+using Torritix.TechHub.Common.Configurations;
+using Torritix.TechHub.Common.Exceptions;
+using Torritix.TechHub.DataManager.Interfaces;
+using Torritix.TechHub.DataManager.Interfaces.Models;
+using Torritix.TechHub.Sdk.Common.Configurations;
+using Torritix.TechHub.Sdk.Common.PluginInterfaces.DataManager.DataStoreSupport;
+using Torritix.TechHub.Sdk.Common.PluginInterfaces.FrameworkPluginInterfaces.Preferences;
 
 namespace Torritix.TechHub.Analytics.DataManager
 {
@@ -130,7 +139,7 @@ namespace Torritix.TechHub.Analytics.DataManager
 
             foreach (DataRow alertRow in table.Rows)
             {
-                var alertDatatypeItem = await CreateAlertDatatypeItemAsync(alertRow, linkedTokenSource.Token);
+                var alertDatatypeItem = await GetDataTypeItemFromRowAsync(alertRow, linkedTokenSource.Token);
 
                 var datatypeIds = await LoadAlertRequestingAppIdsAsync((long)alertRow.GetIntegerField(AnalyticsDataFields.Id)!, linkedTokenSource.Token);
 
@@ -175,29 +184,7 @@ namespace Torritix.TechHub.Analytics.DataManager
         }
 
 
-        private async Task<AnalysisDatatypeItem> CreateAnalysisDatatypeItemAsync(DataRow row, CancellationToken ct)
-        {
-            var datatypeId = new DatatypeId(row.GetMandatoryGuidField(AnalyticsDataFields.DatatypeId));
-            var itemId = ItemIdFromString(row.GetStringField(AnalyticsDataFields.ItemId)!);
-
-            var inputData = new IAnalysisParameter[] { new AnalysisParameter(AnalysisParameter.ParameterTypes.Analysis, (AnalysisTypes)row.GetMandatoryIntegerField(AnalyticsDataFields.AnalysisType)) };
-
-            double? collectionDetails = null;
-            var value = row[AnalyticsDataFields.CollectionDetails];
-            if (value != null && !Convert.IsDBNull(value))
-            {
-                collectionDetails = (double)value;
-            }
-
-
-            var analysisResult = new AnalysisResult((Guid)row.GetMandatoryGuidField(AnalyticsDataFields.AnalysisId), row.GetMandatoryDateTimeOffsetField(AnalyticsDataFields.Timestamp),
-                row.GetMandatoryTimeSpanField(AnalyticsDataFields.TimeZoneOffset), row.GetMandatoryDoubleField(AnalyticsDataFields.InputQuality),
-                row.GetMandatoryDoubleField(AnalyticsDataFields.AnalysisScore), collectionDetails);
-
-            return new AnalysisDatatypeItem(row.GetMandatoryInt64Field(AnalyticsDataFields.Id), datatypeId, itemId, await row.GetMandatoryStringFieldAsync(AnalyticsDataFields.Value, ct), inputData, analysisResult);
-        }
-
-        private async Task CreateAnalyticsTablesAsync(CancellationToken cancellationToken)
+        private async Task CreateAnalyticsTablesAsync(CancellationToken cancellationToken = default)
         {
             // AnalyticsDataFields
             var resultsColumns = new ColumnInfo[]
@@ -317,6 +304,42 @@ namespace Torritix.TechHub.Analytics.DataManager
                 };
 
             _customAlerts = await _dataStore.CreateTableReferenceAsync("CustomAlerts", new VersionInfo(0, 0, 0, 1), customAlertColumns, CreationDisposition.CreateIfNotExists, cancellationToken);
+
+            // Stream alerts, as the log search reports them
+            var streamAlertColumns = new ColumnInfo[]
+                {
+                    new(AnalyticsDataFields.Id, typeof(long), ColumnConstraint.PrimaryKey),
+                    new(StorageFields.AlertId, typeof(Guid), ColumnConstraint.NotNull),
+                    new(StorageFields.ClientAppId, typeof(Guid), ColumnConstraint.NotNull),
+                    new(StorageFields.DatatypeId, typeof(Guid), ColumnConstraint.NotNull),
+                    new(StorageFields.ItemId, typeof(string), ColumnConstraint.NotNull),
+                    new(StorageFields.EventName, typeof(string), ColumnConstraint.Null),
+                    new(StorageFields.Parameters, typeof(string), ColumnConstraint.Null),
+                    new(StorageFields.Details, typeof(string), ColumnConstraint.Null),
+                    new(StorageFields.SourceReported, typeof(DateTimeOffset), ColumnConstraint.NotNull),
+                    new(StorageFields.ReportedTime, typeof(DateTimeOffset), ColumnConstraint.NotNull),
+                    new(StorageFields.Source, typeof(string), ColumnConstraint.Null),
+                    new(StorageFields.SourceResults, typeof(string), ColumnConstraint.Null),
+                    new(StorageFields.FailureProbability, typeof(int), ColumnConstraint.Null),
+                    new(StorageFields.FailureDescription, typeof(string), ColumnConstraint.Null),
+                    new(StorageFields.RemainingUsefulness, typeof(int), ColumnConstraint.Null),
+                    new(StorageFields.RemainingUsefulnessDescription, typeof(string), ColumnConstraint.Null)
+                };
+
+            _streamAlerts = await _dataStore.CreateTableReferenceAsync("StreamAlerts", new VersionInfo(0, 0, 0, 1), streamAlertColumns, CreationDisposition.CreateIfNotExists, cancellationToken);
+
+            // Analysis item events: an analysis item for a client, with its event content
+            var analysisItemsEventColumns = new ColumnInfo[]
+                {
+                    new(AnalyticsDataFields.Id, typeof(long), ColumnConstraint.PrimaryKey),
+                    new(AnalyticsDataFields.ClientAppId, typeof(Guid), ColumnConstraint.NotNull),
+                    new(AnalyticsDataFields.DatatypeId, typeof(Guid), ColumnConstraint.NotNull),
+                    new(AnalyticsDataFields.Content, typeof(byte[]), ColumnConstraint.Null)
+                }
+                .Concat(resultsColumns.Skip(2))
+                .ToArray();
+
+            _analysisItemsEvent = await _dataStore.CreateTableReferenceAsync("AnalysisItemsEvent", new VersionInfo(0, 0, 0, 1), analysisItemsEventColumns, CreationDisposition.CreateIfNotExists, cancellationToken);
         }
 
         private RegisteredObject AnalysisResults()

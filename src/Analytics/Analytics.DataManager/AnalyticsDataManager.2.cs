@@ -12,8 +12,6 @@ using Torritix.Client.Framework.Common.Extensions;
 using Torritix.Client.Framework.Common.Logging;
 using Torritix.Client.Framework.Interfaces;
 
-using Torritix.TechHub.Analytics.DataManager.Helpers;
-using Torritix.TechHub.Analytics.DataManager.Interfaces;
 using Torritix.TechHub.Common;
 using Torritix.TechHub.Common.Attributes;
 using Torritix.TechHub.Common.Configurations;
@@ -34,6 +32,7 @@ using Torritix.TechHub.Sdk.Exceptions.DataManager;
 using Newtonsoft.Json;
 
 using DbType = System.Data.DbType;
+using Torritix.TechHub.Common.PluginInterfaces.Analytics.Datatypes;
 
 namespace Torritix.TechHub.Analytics.DataManager;
 
@@ -104,6 +103,7 @@ public sealed partial class AnalyticsDataManager : BaseDataManager
 
         item.PluginId = pluginId;
         item.PluginVersion = new Version(row.Field<string>("PluginVersion"));
+        item.PersistedId = row.GetIntegerField("Id");
 
         return item;
     }

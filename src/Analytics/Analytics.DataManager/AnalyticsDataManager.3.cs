@@ -15,6 +15,9 @@ using Torritix.TechHub.Sdk.Common.Utilities.BaseClasses;
 using Torritix.TechHub.Sdk.Common.Utilities.Extensions;
 using Torritix.TechHub.Sdk.Exceptions.DataManager;
 using Newtonsoft.Json;
+using Torritix.TechHub.Common.PluginInterfaces.Analytics.Datatypes;
+using Torritix.TechHub.Common.PluginInterfaces.ClientRequestHandler;
+using Torritix.TechHub.Sdk.Exceptions;
 
 namespace Torritix.TechHub.Analytics.DataManager;
 
@@ -176,7 +179,7 @@ public sealed partial class AnalyticsDataManager : BaseDataManager, IDataManager
 
         foreach (DataRow row in table.AsEnumerable())
         {
-            var item = await CreateAlertDatatypeItemAsync(row, ct);
+            var item = await GetDataTypeItemFromRowAsync(row, ct);
 
             yield return (item, row.Field<string>("Parameters"));
         }

@@ -5,16 +5,12 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using Torritix.Client.Framework.Common;
-using Torritix.TechHub.Analytics.DataManager.Cache;
-using Torritix.TechHub.Analytics.DataManager.Http;
 using Torritix.TechHub.Analytics.DataManager.Model;
-using Torritix.TechHub.Analytics.DataManager.Mqtt;
 using Torritix.TechHub.Common;
 using Torritix.TechHub.Common.Attributes;
 using Torritix.TechHub.Common.Exceptions;
 using Torritix.TechHub.Common.PluginInterfaces;
 using Torritix.TechHub.Common.PluginInterfaces.Analytics;
-using Torritix.TechHub.Analytics.DataManager.Model.NotificationSources;
 using Torritix.TechHub.Sdk.Analytics.DataManager;
 using Torritix.TechHub.Sdk.Common.Exceptions;
 using Torritix.TechHub.Sdk.Common.Identifiers;
@@ -22,9 +18,8 @@ using Torritix.TechHub.Sdk.Common.PluginInterfaces;
 using Torritix.TechHub.Sdk.Common.PluginInterfaces.DataManager;
 using Torritix.TechHub.Sdk.Common.Utilities.BaseClasses;
 using Torritix.TechHub.Sdk.Common.Utilities.Extensions;
-using static Torritix.TechHub.Analytics.DataManager.Datastore.Models.CreateModels;
 using static Torritix.TechHub.Analytics.DataManager.Datastore.Models.ReadModels;
-using static Torritix.TechHub.Analytics.DataManager.Datastore.Models.DeleteModels;
+using Torritix.TechHub.DataManager.Interfaces;
 
 namespace Torritix.TechHub.Analytics.DataManager
 {
@@ -70,7 +65,7 @@ namespace Torritix.TechHub.Analytics.DataManager
             foreach (var row in dt.AsEnumerable())
             {
                 var id = row.GetIntegerField("Id");
-                var item = await CreateAlertDatatypeItemAsync(row, cancellationToken);
+                var item = await GetDataTypeItemFromRowAsync(row, cancellationToken);
                 var parameters = row.Field<string>("Parameters");
                 yield return (
                              id,

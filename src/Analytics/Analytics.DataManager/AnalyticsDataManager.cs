@@ -24,6 +24,13 @@ using Torritix.TechHub.Sdk.Exceptions;
 using Torritix.TechHub.Sdk.Exceptions.DataManager;
 using Torritix.TechHub.Sdk.Metadata;
 using Newtonsoft.Json;
+using Torritix.Client.Framework.Common.Exceptions;
+using Torritix.TechHub.Analytics.Database.Catalog;
+using Torritix.TechHub.Common.PluginInterfaces.ClientRequestHandler;
+using Torritix.TechHub.DataManager.Interfaces;
+using Torritix.TechHub.DataManager.Interfaces.Models;
+using Torritix.TechHub.Sdk.Common.PluginInterfaces.ClientRequestHandler;
+using Torritix.TechHub.Sdk.Common.Utilities;
 
 namespace Torritix.TechHub.Analytics.DataManager;
 
@@ -72,7 +79,7 @@ public sealed partial class AnalyticsDataManager : BaseDataManager,
 
 
     /// <inheritdoc />
-    public async IAsyncEnumerable<CustomAlertRequestData> RetrieveCustomAlertRequestsAsync(ClientAppId clientAppId, DatatypeId datatypeId, ItemId itemId,
+    async IAsyncEnumerable<CustomAlertRequestData> IDataManagement.RetrieveCustomAlertRequestsAsync(ClientAppId clientAppId, DatatypeId datatypeId, ItemId itemId,
         [EnumeratorCancellation] CancellationToken cancellationToken)
     {
         using CancellationTokenSource cts = LinkToken(cancellationToken);
@@ -111,7 +118,7 @@ public sealed partial class AnalyticsDataManager : BaseDataManager,
 
 
     /// <inheritdoc />
-    public Task<IEnumerable<CustomAlertRequestData>> LoadCustomAlertRequestsAsync(CancellationToken cancellationToken)
+    Task<IEnumerable<CustomAlertRequestData>> IDataManagement.LoadCustomAlertRequestsAsync(CancellationToken cancellationToken)
     {
         List<CustomAlertRequestData> requests = new();
 
@@ -189,8 +196,8 @@ public sealed partial class AnalyticsDataManager : BaseDataManager,
 
         (IDbDataParameter Param, string Operator)[] dateComparisons =
         {
-            (await CreateParameterAsync(nameof(SavedAlertData.Received), fromTime, cancellationToken), ">="),
-            (await CreateParameterAsync(nameof(SavedAlertData.Received), toTime, cancellationToken), "<=")
+            (await CreateParameterAsync(SavedAlertData.Received, fromTime, cancellationToken), ">="),
+            (await CreateParameterAsync(SavedAlertData.Received, toTime, cancellationToken), "<=")
         };
 
         using DataSet? result = await _dataStore.ReadRecordByJoinReferenceAsync(SavedAlertData.JoinTableName, SavedAlertData.TableName, columnNames,
@@ -203,8 +210,8 @@ public sealed partial class AnalyticsDataManager : BaseDataManager,
         {
             foreach (var item in result.Tables[0].AsEnumerable())
             {
-                IAlertDatatypeItem? alertDatatypeItem = item.Field<byte[]>(ItemSerializerNonGeneric.Data).Deserialize<IAlertDatatypeItem>();
-                string clientAppIdList = item.GetTextField("RequestingClientAppIdList");
+                IAlertDatatypeItem? alertDatatypeItem = await GetDataTypeItemFromRowAsync(item, cts.Token);
+                string clientAppIdList = await LoadAlertRequestingAppIdsAsync(item.GetIntegerField(SavedAlertData.PrimaryKeyColumnName), cts.Token);
 
                 if (alertDatatypeItem != null)
                 {
@@ -217,67 +224,6 @@ public sealed partial class AnalyticsDataManager : BaseDataManager,
             _log.Verbose($"No data found for the specified date range for client {clientAppId} and {datatypeId}:{itemId}");
         }
     }
-
-
-    /// <inheritdoc />
-    [SuppressMessage("StyleCop.CSharp.ReadabilityRules", "SA1117:Parameters should be on same line or separate lines",
-        Justification = "AsyncEnumerables don't play well with StyleCop")]
-    [SuppressMessage("StyleCop.CSharp.MaintainabilityRules", "SA1118:Parameter should not span multiple lines",
-        Justification = "If I don't split this across the lines, it's too long")]
-    public async IAsyncEnumerable<(long Id, IAlertDatatypeItem AlertDatatypeItem, string ClientAppIdList)> RetrieveSavedAlertDataWithIdsAsync(DatatypeId datatypeId,
-        ItemId itemId, DateTimeOffset from, DateTimeOffset to, [EnumeratorCancellation] CancellationToken cancellationToken)
-    {
-        using CancellationTokenSource cts = LinkToken(cancellationToken);
-        CancellationToken ct = cts.Token;
-        await _notificationSupport.WaitForStartAsync(ct);
-
-        var columnNames = new[]
-        {
-            SavedAlertData.PrimaryKeyColumnName,
-            InstrumentedRequestingAppIds.AnalysisResultsRowId
-        };
-
-        IDbDataParameter paramDatatypeId = await CreateParameterAsync(nameof(SavedAlertData.DatatypeId), datatypeId, ct);
-        IDbDataParameter paramItemId = await CreateParameterAsync(nameof(SavedAlertData.ItemId), itemId, ct);
-
-        (IDbDataParameter Param, string Operator)[] comparisons =
-        {
-            (paramDatatypeId, "="),
-            (paramItemId, "=")
-        };
-
-        (IDbDataParameter Param, string Operator)[] dateComparisons =
-        {
-            (await CreateParameterAsync(nameof(SavedAlertData.Received), from, ct), ">="),
-            (await CreateParameterAsync(nameof(SavedAlertData.Received), to, ct), "<=")
-        };
-
-        using DataSet? result = await _dataStore.ReadRecordByJoinReferenceAsync(SavedAlertData.JoinTableName, SavedAlertData.TableName, columnNames,
-            new[]
-            {
-                SavedAlertData.PrimaryKeyColumnName
-            }, comparisons, joinType: null, "AND", "AND", dateComparisons, ct);
-
-        if ((result?.Tables[0].Rows.Count ?? 0) > 0)
-        {
-            foreach (var item in result.Tables[0].AsEnumerable())
-            {
-                IAlertDatatypeItem? alertDatatypeItem = item.Field<byte[]>(ItemSerializerNonGeneric.Data).Deserialize<IAlertDatatypeItem>();
-                string clientAppIdList = item.GetTextField("RequestingClientAppIdList");
-                long id = item.GetIntegerField(SavedAlertData.PrimaryKeyColumnName);
-
-                if (alertDatatypeItem != null)
-                {
-                    yield return (id, alertDatatypeItem, clientAppIdList);
-                }
-            }
-        }
-        else
-        {
-            _log.Info($"No records found with specified range for datatype {datatypeId} item {itemId}!");
-        }
-    }
-
 
     #endregion
 
@@ -408,120 +354,6 @@ public sealed partial class AnalyticsDataManager : BaseDataManager,
             }
         }
     }
-    [SuppressMessage("StyleCop.CSharp.DocumentationRules", "SA1512:Single-line comments should not be followed by blank line",
-        Justification = "Blank lines conflict with the error suppression on the method")]
-    private async Task<int> AddRecordsAsync(DatatypeId datatypeId, IEnumerable<IAnalysisDatatypeItem> items, CancellationToken ct)
-    {
-        async Task<int> Add()
-        {
-            ClientAppId? originatingClientAppId = _sdkContext.CallingClientAppId;
-
-            if (originatingClientAppId == null)
-            {
-                throw new ArgumentException("Calling client id can not be null", nameof(originatingClientAppId));
-            }
-
-            // We require that all the items are of the same datatype and version when
-            // storing so we save the first one rather than storing it multiple times.
-            IAnalysisDatatypeItem firstItem = items.First();
-            byte[] data = ItemSerializerNonGeneric.SerializeIfPossible(firstItem) ?? throw new DataStoreException("Unable to serialize firstItem");
-
-            IDbDataParameter paramData = await CreateParameterAsync(ItemSerializerNonGeneric.Data, data, ct);
-            IDbDataParameter paramType = await CreateParameterAsync(ItemSerializerNonGeneric.TypeName, ItemSerializerNonGeneric.GetMarshalType(firstItem),
-                ct);
-            IDbDataParameter paramOrigClientAppId = await CreateParameterAsync(nameof(ClientAppId), originatingClientAppId, ct);
-            IDbDataParameter paramDatatypeId = await CreateParameterAsync(nameof(datatypeId), datatypeId, ct);
-            IDbDataParameter paramDtpVersion = await CreateParameterAsync(nameof(VersionIdentifier), _sdkContext.DtpVersion, ct);
-            IDbDataParameter paramDatatypeVersion = await CreateParameterAsync(nameof(SavedAlertData.DatatypeVersion), firstItem.Version, DbType.VarNumeric,
-                ct);
-            IDbDataParameter paramItemId = await CreateParameterAsync(nameof(ItemId), firstItem.ItemId, ct);
-            IDbDataParameter paramReceived = await CreateParameterAsync(nameof(SavedAlertData.Received), firstItem.Received, ct);
-
-            IDbDataParameter[] parameters =
-            {
-                paramData,
-                paramType,
-                paramOrigClientAppId,
-                paramDatatypeId,
-                paramDtpVersion,
-                paramDatatypeVersion,
-                paramItemId,
-                paramReceived
-            };
-
-            return await _dataStore.CreateRecordByReferenceAsync(SavedAlertData.TableName, parameters, ct);
-        }
-
-        try
-        {
-            return await Add();
-        }
-        catch (Exception ex)
-        {
-            _log.Error("Failed to add Analysis record").Debug(ex);
-            throw new DtpException(ex);
-        }
-    }
-
-    [SuppressMessage("StyleCop.CSharp.DocumentationRules", "SA1512:Single-line comments should not be followed by blank line",
-        Justification = "Blank lines conflict with the error suppression on the method")]
-    private async Task<int> AddRecordsAsync(DatatypeId datatypeId,
-        IEnumerable<(IAlertDatatypeItem Item, IAlertParameters Params)> items, CancellationToken ct)
-    {
-        async Task<int> Add()
-        {
-            ClientAppId? originatingClientAppId = _sdkContext.CallingClientAppId;
-
-            if (originatingClientAppId == null)
-            {
-                throw new ArgumentException("Calling client id can not be null", nameof(originatingClientAppId));
-            }
-
-            // We require that all the items are of the same datatype and version when
-            // storing so we save the first one rather than storing it multiple times.
-            IAlertDatatypeItem firstItem = items.First().Item;
-
-            byte[]? data = ItemSerializerNonGeneric.SerializeIfPossible(firstItem);
-
-            IDbDataParameter paramData = await CreateParameterAsync(ItemSerializerNonGeneric.Data, data, ct);
-            IDbDataParameter paramType = await CreateParameterAsync(ItemSerializerNonGeneric.TypeName, ItemSerializerNonGeneric.GetMarshalType(firstItem),
-                ct);
-            IDbDataParameter paramOrigClientAppId = await CreateParameterAsync(nameof(ClientAppId), originatingClientAppId, ct);
-            IDbDataParameter paramDatatypeId = await CreateParameterAsync(nameof(datatypeId), datatypeId, ct);
-            IDbDataParameter paramDtpVersion = await CreateParameterAsync(nameof(VersionIdentifier), _sdkContext.DtpVersion, ct);
-
-            IDbDataParameter paramDatatypeVersion = await CreateParameterAsync(nameof(SavedAlertData.DatatypeVersion), firstItem.Version, DbType.VarNumeric,
-                ct);
-
-            IDbDataParameter paramItemId = await CreateParameterAsync(nameof(ItemId), firstItem.ItemId, ct);
-            IDbDataParameter paramReceived = await CreateParameterAsync(nameof(SavedAlertData.Received), firstItem.Received, ct);
-
-            IDbDataParameter[] parameters =
-            {
-                paramData,
-                paramType,
-                paramOrigClientAppId,
-                paramDatatypeId,
-                paramDtpVersion,
-                paramDatatypeVersion,
-                paramItemId,
-                paramReceived
-            };
-
-            return await _dataStore.CreateRecordByReferenceAsync(SavedAlertData.TableName, parameters, ct);
-        }
-
-        try
-        {
-            return await Add();
-        }
-        catch (Exception ex)
-        {
-            _log.Error("Failed to add Alert record").Debug(ex);
-            throw new DtpException(ex);
-        }
-    }
-
     private async Task<int> CreateCustomAlertRequestAsync(CustomAlertRequestData request, CancellationToken ct)
     {
         ct.ThrowIfCancellationRequested();

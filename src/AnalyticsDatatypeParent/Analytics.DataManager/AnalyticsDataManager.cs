@@ -28,7 +28,15 @@ using Torritix.TechHub.Sdk.Data.Analytics.DataManager.Analytics;
 using Torritix.TechHub.Sdk.Exceptions;
 using Newtonsoft.Json;
 using static Torritix.TechHub.Sdk.Common.ApplicationContracts;
-using DataType = Torritix.TechHub.Sdk.Common.DataType;
+using Torritix.Client.Framework.Common.Exceptions;
+using Torritix.Client.Framework.Common.Extensions;
+using Torritix.TechHub.Analytics.DataManager.Model;
+using Torritix.TechHub.Common.Configurations;
+using Torritix.TechHub.DataManager.Interfaces.Exceptions;
+using Torritix.TechHub.Sdk.Common.Configurations;
+using Torritix.TechHub.Sdk.Common.Constants;
+using Torritix.TechHub.Sdk.Common.Exceptions;
+using Torritix.TechHub.Sdk.Common.PluginInterfaces.ClientRequestHandler;
 
 namespace Torritix.TechHub.Analytics.DataManager;
 
@@ -105,6 +113,8 @@ public sealed partial class AnalyticsDataManager : BaseDataManager, IDataManager
                 () => _configurationProfiles is not null,
                 () => _customAlerts is not null
             ]);
+
+        base.InitializationStateNotification += OnInitializationStateNotification;
 
         _notificationSupport.InitializationStateNotification += (s, e)
             => this.SafeInvoke(InitializationStateNotification, s, e);

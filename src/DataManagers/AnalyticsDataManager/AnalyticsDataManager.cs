@@ -77,7 +77,7 @@ public sealed partial class AnalyticsDataManager : SDataManager, IDataManager,
                 var paramList = (row.Field<string>("Parameters"));
 
                 // Build the datatype item instance for this item
-                yield return new (await CreateAlertDatatypeItemAsync(row, locToken),paramList);
+                yield return new (await GetDataTypeItemFromRowAsync(row, locToken),paramList);
             }
         }
         finally

@@ -2,8 +2,6 @@ using System.Data;
 using System.Runtime.CompilerServices;
 using Torritix.Client.Framework.Common;
 using Torritix.Client.Framework.Common.Annotations;
-using Torritix.TechHub.Analytics.DataManager.ExtensionMethods;
-using Torritix.TechHub.Analytics.DataManager.Services.AlertMetricModelMapper;
 using Torritix.TechHub.AnalyticsDatatypes;
 using Torritix.TechHub.Common.Attributes;
 using Torritix.TechHub.Common.PluginInterfaces.Analytics;
@@ -19,6 +17,8 @@ using Torritix.TechHub.Sdk.Common.Utilities.Helpers;
 using Torritix.TechHub.Sdk.Metadata;
 using Microsoft.Extensions.Logging;
 using SdkConstants = Torritix.TechHub.Sdk.Common.Constants;
+using Torritix.TechHub.Sdk.Common.Configurations;
+using Torritix.TechHub.Sdk.Common.PluginInterfaces.ClientRequestHandler;
 
 namespace Torritix.TechHub.Analytics.DataManager
 {

@@ -19,7 +19,8 @@ using Torritix.TechHub.Sdk.Exceptions;
 using Torritix.TechHub.Sdk.Metadata.Datatypes;
 using Newtonsoft.Json;
 
-using IDataManager = Torritix.TechHub.DataManager.Interfaces.DataManager.IDataManager;
+using IDataManager = Torritix.TechHub.DataManager.Interfaces.IDataManager;
+using Torritix.TechHub.Common.PluginInterfaces.ClientRequestHandler;
 
 namespace Torritix.TechHub.Analytics.DataManager;
 

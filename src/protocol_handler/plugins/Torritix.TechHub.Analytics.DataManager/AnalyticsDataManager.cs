@@ -5,10 +5,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using Torritix.Client.Framework.Common;
 using Torritix.Client.Framework.Common.Annotations;
+using Torritix.Client.Framework.Common.Exceptions;
 using Torritix.TechHub.Analytics.Database.Catalog;
 using Torritix.TechHub.Analytics.Database.Telemetry;
-using Torritix.TechHub.Analytics.Datatypes.Catalog;
-using Torritix.TechHub.Analytics.Datatypes.Telemetry;
 using Torritix.TechHub.Common.Attributes;
 using Torritix.TechHub.Common.PluginInterfaces.Analytics;
 using Torritix.TechHub.DataManager.Interfaces;
@@ -64,51 +63,6 @@ namespace Torritix.TechHub.Analytics.DataManager
                     parameterList.Add(await CreateParameterAsync(nameof(Database.Telemetry.AnalysisResults.PluginVersion), item.PluginVersion, ct));
 
                     numAdded += await _dataStore.CreateRecordByReferenceAsync(AnalysisResults(), parameterList, ct);
-                }
-                catch (Exception ex)
-                {
-                    _log.Error($"Failed to create a record for datatypeId {datatypeId}").Debug(ex);
-                    throw new DtpException(ex);
-                }
-            }
-            return numAdded;
-        }
-        /// <summary>
-        /// Adds multiple alerts
-        /// </summary>
-        /// <param name="datatypeId">The datatypeId for these analysis results</param>
-        /// <param name="items">Items to be inserted</param>
-        /// <param name="ct">Cancellation Token</param>
-        /// <returns>Number of rows added</returns>
-        /// <exception cref="DtpException">Thrown if there is an issue creating the results</exception>
-        public async Task<int> AddRecordsAsync(DatatypeId datatypeId, IEnumerable<(IAlertDatatypeItem alert, IAlertParameters parameters)> items, CancellationToken ct = default)
-        {
-            int numAdded = 0;
-            var param = await CreateParameterAsync(nameof(Database.Catalog.Alerts.DatatypeId), datatypeId, ct);
-            foreach ((IAlertDatatypeItem alert, IAlertParameters parameters) in items)
-            {
-                try
-                {
-                    List<IDbDataParameter> parameterList = new List<IDbDataParameter> { param };
-                    parameterList.Add(await CreateParameterAsync(nameof(Database.Catalog.Alerts.ItemId), alert.ItemId, ct));
-                    parameterList.Add(await CreateParameterAsync(nameof(Database.Catalog.Alerts.Timestamp), alert.Timestamp, ct));
-                    parameterList.Add(await CreateParameterAsync(nameof(Database.Catalog.Alerts.GlobalAlertId), alert.GlobalAlertId.ToString(), ct));
-                    parameterList.Add(await CreateParameterAsync(nameof(Database.Catalog.Alerts.Name), alert.Name, ct));
-                    parameterList.Add(await CreateParameterAsync(nameof(Database.Catalog.Alerts.Description), alert.Description, ct));
-                    parameterList.Add(await CreateParameterAsync(nameof(Database.Catalog.Alerts.DefaultSeverity), alert.DefaultSeverity, ct));
-                    parameterList.Add(await CreateParameterAsync(nameof(Database.Catalog.Alerts.RtaRelevant), alert.RtaRelevant, ct));
-                    parameterList.Add(await CreateParameterAsync(nameof(Database.Catalog.Alerts.ParametersId), parameters.ParametersId, ct));
-                    parameterList.Add(await CreateParameterAsync(nameof(Database.Catalog.Alerts.AlertParameters), JsonConvert.SerializeObject(parameters), ct));
-                    parameterList.Add(await CreateParameterAsync(nameof(Database.Catalog.Alerts.AlertId), alert.AlertId, ct));
-                    parameterList.Add(await CreateParameterAsync(nameof(Database.Catalog.Alerts.FromTime), alert.FromTime, ct));
-                    parameterList.Add(await CreateParameterAsync(nameof(Database.Catalog.Alerts.ToTime), alert.ToTime, ct));
-                    parameterList.Add(await CreateParameterAsync(nameof(Database.Catalog.Alerts.AnalysisResultIds), string.Join(", ", alert.AnalysisResultIds), ct));
-                    parameterList.Add(await CreateParameterAsync(nameof(Database.Catalog.Alerts.AnalysisScore), alert.AnalysisScore ?? HealthScore.UnknownScore, DbType.Double, ct));
-                    parameterList.Add(await CreateParameterAsync(nameof(Database.Catalog.Alerts.InputQuality), alert.InputQuality, DbType.Double, ct));
-                    parameterList.Add(await CreateParameterAsync(nameof(Database.Catalog.Alerts.AlertScore), (int)alert.AlertScore, DbType.Int64, ct));
-                    parameterList.Add(await CreateParameterAsync(nameof(Database.Catalog.Alerts.AlertSeverity), alert.AlertSeverity, DbType.Int64, ct));
-
-                    numAdded += await _dataStore.CreateRecordByReferenceAsync(Alerts(), parameterList, ct);
                 }
                 catch (Exception ex)
                 {
