@@ -1,11 +1,28 @@
 // Stand-in for the Torritix TechHub SDK identifiers, not the real SDK.
+using Newtonsoft.Json;
+
 namespace Torritix.TechHub.Sdk.Common.Identifiers;
 
-/// <summary>An identifier that wraps a Guid; stored as its text.</summary>
+/// <summary>An identifier that wraps a Guid; stored and serialized as its text.</summary>
+[JsonConverter(typeof(GuidIdentifierJsonConverter))]
 public abstract record GuidIdentifier(Guid Guid)
 {
     /// <inheritdoc />
     public sealed override string ToString() => Guid.ToString();
+}
+
+/// <summary>Writes an identifier as its text and reads it back.</summary>
+public sealed class GuidIdentifierJsonConverter : JsonConverter
+{
+    /// <inheritdoc />
+    public override bool CanConvert(Type objectType) => typeof(GuidIdentifier).IsAssignableFrom(objectType);
+
+    /// <inheritdoc />
+    public override void WriteJson(JsonWriter writer, object? value, JsonSerializer serializer) => writer.WriteValue(value?.ToString());
+
+    /// <inheritdoc />
+    public override object? ReadJson(JsonReader reader, Type objectType, object? existingValue, JsonSerializer serializer) =>
+        reader.Value is string text ? Activator.CreateInstance(objectType, Guid.Parse(text)) : null;
 }
 
 /// <summary>Identifies a client application.</summary>
