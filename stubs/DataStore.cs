@@ -162,7 +162,7 @@ public sealed class DataStore(string path)
     {
         var args = new List<object?>();
         var where = Where([(parameter, comparison)], "AND", args, [table]);
-        return ExecuteAsync($"DELETE FROM {Quote(table.Name)} WHERE {where}", args, cancellationToken);
+        return ExecuteAsync($"DELETE FROM {Quote(table.Name)}{where}", args, cancellationToken);
     }
 
     /// <summary>Reads the rows that match every comparison.</summary>
