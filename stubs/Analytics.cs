@@ -1,6 +1,5 @@
 // Stand-in for the Torritix TechHub SDK analytics datatype items, not the real SDK.
 using Newtonsoft.Json;
-using Torritix.TechHub.Metadata.Interfaces;
 using Torritix.TechHub.Common.PluginInterfaces.Analytics;
 using Torritix.TechHub.Common.PluginInterfaces.Analytics.Datatypes;
 using Torritix.TechHub.Sdk.Common.Identifiers;

@@ -6,7 +6,6 @@ using Torritix.TechHub.Common;
 using Torritix.TechHub.Common.Configurations;
 using Torritix.TechHub.Sdk.Common.Configurations;
 using Torritix.TechHub.Sdk.Common.Identifiers;
-using Torritix.TechHub.Sdk.Common.PluginInterfaces.DataManager;
 
 namespace Torritix.TechHub.Common
 {

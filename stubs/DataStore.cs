@@ -2,7 +2,6 @@
 using System.Data;
 using System.Globalization;
 using Microsoft.Data.Sqlite;
-using Torritix.TechHub.Sdk.Common.Identifiers;
 using Torritix.TechHub.Sdk.Common.Utilities;
 
 namespace Torritix.TechHub.Sdk.Common.PluginInterfaces.DataManager;

@@ -4,7 +4,6 @@ using System.Text;
 using Torritix.TechHub.Sdk.Common.Identifiers;
 using Torritix.TechHub.Metadata.Interfaces;
 using Torritix.TechHub.Metadata;
-using Torritix.TechHub.Sdk.Metadata;
 
 namespace Torritix.TechHub.Metadata.Interfaces
 {

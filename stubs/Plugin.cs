@@ -3,10 +3,8 @@ using Torritix.Client.Framework.Common.Logging;
 using Torritix.TechHub.Common;
 using Torritix.TechHub.Common.PluginInterfaces.Analytics;
 using Torritix.TechHub.Common.PluginInterfaces.ClientRequestHandler;
-using Torritix.TechHub.Common.Configurations;
 using Torritix.TechHub.Sdk.Common.Configurations;
 using Torritix.TechHub.Sdk.Common.Identifiers;
-using Torritix.TechHub.Sdk.Common.PluginInterfaces;
 using Torritix.Client.Framework.Common.Configurations;
 using Torritix.TechHub.DataManager.Interfaces.Models;
 
