@@ -93,8 +93,10 @@ public sealed class DataStore(string path)
     }
 
     /// <summary>Reads a date as the store keeps it.</summary>
-    public Task<DateTimeOffset> ParseDateTimeDbFormatAsync(string? text, CancellationToken cancellationToken = default) =>
-        Task.FromResult(DateTimeOffset.Parse(text!, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal));
+    public static DateTimeOffset ParseDate(string text) => DateTimeOffset.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal);
+
+    /// <summary>Reads a date as the store keeps it.</summary>
+    public Task<DateTimeOffset> ParseDateTimeDbFormatAsync(string? text, CancellationToken cancellationToken = default) => Task.FromResult(ParseDate(text!));
 
     /// <summary>Creates a table unless it exists.</summary>
     public async Task<RegisteredObject> CreateTableReferenceAsync(string name, VersionInfo version, IEnumerable<ColumnInfo> columns,
@@ -160,8 +162,8 @@ public sealed class DataStore(string path)
         CancellationToken cancellationToken = default)
     {
         var args = new List<object?>();
-        var where = Where([(parameter, comparison)], "AND", args, [table]);
-        return ExecuteAsync($"DELETE FROM {Quote(table.Name)}{where}", args, cancellationToken);
+        var where = Condition([(parameter, comparison)], "AND", args, [table]);
+        return ExecuteAsync($"DELETE FROM {Quote(table.Name)}{Where(where)}", args, cancellationToken);
     }
 
     /// <summary>Reads the rows that match every comparison.</summary>
@@ -173,8 +175,8 @@ public sealed class DataStore(string path)
         string? conjunction = "AND", CancellationToken cancellationToken = default)
     {
         var args = new List<object?>();
-        var where = Where(parameters, conjunction, args, [table]);
-        return QueryAsync($"SELECT * FROM {Quote(table.Name)}{where}", args, [table], cancellationToken);
+        var where = Condition(parameters, conjunction, args, [table]);
+        return QueryAsync($"SELECT * FROM {Quote(table.Name)}{Where(where)}", args, [table], cancellationToken);
     }
 
     /// <summary>Reads the rows that match every criterion.</summary>
@@ -198,9 +200,9 @@ public sealed class DataStore(string path)
     {
         var on = joinOn.Select(j => $"{Quote(table.Name)}.{Quote(j.Item1.ParameterName)} = {Quote(joinTable.Name)}.{Quote(j.Item2.ParameterName)}");
         var args = new List<object?>();
-        var condition = Where(where, conjunction, args, [table, joinTable]);
+        var condition = Condition(where, conjunction, args, [table, joinTable]);
         return QueryAsync($"SELECT {Quote(table.Name)}.*, {Quote(joinTable.Name)}.* FROM {Quote(table.Name)} INNER JOIN {Quote(joinTable.Name)} ON " +
-            string.Join(" AND ", on) + condition, args, [table, joinTable], cancellationToken);
+            string.Join(" AND ", on) + Where(condition), args, [table, joinTable], cancellationToken);
     }
 
     /// <summary>
@@ -213,9 +215,8 @@ public sealed class DataStore(string path)
     {
         RegisteredObject table = GetTableReference(tableName), joinTable = GetTableReference(joinTableName);
         var args = new List<object?>();
-        var first = Where(comparisons, conjunction, args, [table, joinTable]);
-        var second = Where(dateComparisons, conjunction, args, [table, joinTable]);
-        var where = first.Length == 0 ? second : second.Length == 0 ? first : $"{first} {Join(groupConjunction)} ({second[7..]})";
+        var groups = new[] { Condition(comparisons, conjunction, args, [table, joinTable]), Condition(dateComparisons, conjunction, args, [table, joinTable]) };
+        var where = Where(string.Join($" {Join(groupConjunction)} ", groups.Where(g => g.Length > 0)));
         return QueryAsync($"SELECT {Quote(tableName)}.*, {Quote(joinTableName)}.* FROM {Quote(tableName)} {joinType ?? "INNER"} JOIN " +
             $"{Quote(joinTableName)} ON {Quote(joinTableName)}.{Quote(columnNames)} = {Quote(tableName)}.{Quote(keyColumnNames[0])}{where}",
             args, [table, joinTable], cancellationToken);
@@ -229,8 +230,10 @@ public sealed class DataStore(string path)
     private static string SqlType(Type type) =>
         type == typeof(long) || type == typeof(int) ? "INTEGER" : type == typeof(double) ? "REAL" : type == typeof(byte[]) ? "BLOB" : "TEXT";
 
-    // " WHERE (a = @p0 AND b >= @p1)" or nothing; each column named by the first table that has it.
-    private static string Where(IEnumerable<(IDbDataParameter Parameter, string Operator)> parameters, string? conjunction, List<object?> args,
+    private static string Where(string condition) => condition.Length == 0 ? string.Empty : $" WHERE {condition}";
+
+    // "(a = @p0 AND b >= @p1)", or nothing for no comparison; each column named by the first table that has it.
+    private static string Condition(IEnumerable<(IDbDataParameter Parameter, string Operator)> parameters, string? conjunction, List<object?> args,
         RegisteredObject[] tables)
     {
         var terms = new List<string>();
@@ -247,7 +250,7 @@ public sealed class DataStore(string path)
             args.Add(parameter.Value);
         }
 
-        return terms.Count == 0 ? string.Empty : $" WHERE ({string.Join($" {Join(conjunction)} ", terms)})";
+        return terms.Count == 0 ? string.Empty : $"({string.Join($" {Join(conjunction)} ", terms)})";
     }
 
     private async Task<int> ExecuteAsync(string sql, IEnumerable<object?> args, CancellationToken cancellationToken)

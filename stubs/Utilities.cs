@@ -177,7 +177,7 @@ namespace Torritix.TechHub.Sdk.Common.Utilities.Helpers
         public static CustomAlertRequestData? RehydrateCustomAlertRequest(DataRow row) =>
             CustomAlertRequestData.Create(new ClientAppId(row.Field<string>("ClientAppId")!), new DatatypeId(row.Field<string>("DatatypeId")!),
                 new ItemId(row.Field<string>("ItemId") ?? string.Empty), row.Field<string>("Parameters")!, new CustomAlertRequestId(row.Field<string>("RequestId")!),
-                DateTimeOffset.Parse(row.Field<string>("Received")!, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal),
+                DataStore.ParseDate(row.Field<string>("Received")!),
                 TimeSpan.Parse(row.Field<string>("Duration")!, CultureInfo.InvariantCulture));
     }
 }
@@ -203,6 +203,8 @@ namespace Torritix.TechHub.Sdk.Common.Utilities.Extensions
 
 namespace Torritix.TechHub.Analytics.Datatypes.Utilities
 {
+    using Torritix.TechHub.Sdk.Common.Utilities.Extensions;
+
     /// <summary>Reads the fields of datatype rows, failing on a missing one.</summary>
     public static class DatatypeRowExtensions
     {
@@ -220,7 +222,7 @@ namespace Torritix.TechHub.Analytics.Datatypes.Utilities
         public static Guid GetMandatoryGuidField(this DataRow row, string name) => Guid.Parse(row.GetMandatoryStringField(name));
 
         /// <summary>An integer field.</summary>
-        public static long GetMandatoryIntegerField(this DataRow row, string name) => Convert.ToInt64(row[name], CultureInfo.InvariantCulture);
+        public static long GetMandatoryIntegerField(this DataRow row, string name) => row.GetIntegerField(name);
 
         /// <summary>An integer field.</summary>
         public static long GetMandatoryInt64Field(this DataRow row, string name) => row.GetMandatoryIntegerField(name);
@@ -229,8 +231,7 @@ namespace Torritix.TechHub.Analytics.Datatypes.Utilities
         public static double GetMandatoryDoubleField(this DataRow row, string name) => Convert.ToDouble(row[name], CultureInfo.InvariantCulture);
 
         /// <summary>A date field.</summary>
-        public static DateTimeOffset GetMandatoryDateTimeOffsetField(this DataRow row, string name) =>
-            DateTimeOffset.Parse(row.GetMandatoryStringField(name), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal);
+        public static DateTimeOffset GetMandatoryDateTimeOffsetField(this DataRow row, string name) => DataStore.ParseDate(row.GetMandatoryStringField(name));
 
         /// <summary>A time span field.</summary>
         public static TimeSpan GetMandatoryTimeSpanField(this DataRow row, string name) => TimeSpan.Parse(row.GetMandatoryStringField(name), CultureInfo.InvariantCulture);
