@@ -5,13 +5,28 @@ namespace Torritix.TechHub.Analytics.Database.Catalog;
 /// </summary>
 public static class CustomAlertData
 {
+    /// <summary>The RequestId column.</summary>
     public const string RequestId = nameof(RequestId);
+
+    /// <summary>The ClientAppId column.</summary>
     public const string ClientAppId = nameof(ClientAppId);
+
+    /// <summary>The DatatypeId column.</summary>
     public const string DatatypeId = nameof(DatatypeId);
+
+    /// <summary>The ItemId column.</summary>
     public const string ItemId = nameof(ItemId);
+
+    /// <summary>The Received column.</summary>
     public const string Received = nameof(Received);
+
+    /// <summary>The Expires column.</summary>
     public const string Expires = nameof(Expires);
+
+    /// <summary>The Duration column.</summary>
     public const string Duration = nameof(Duration);
+
+    /// <summary>The Parameters column.</summary>
     public const string Parameters = nameof(Parameters);
 }
 
@@ -20,11 +35,22 @@ public static class CustomAlertData
 /// </summary>
 public static class SavedAlertData
 {
+    /// <summary>The AlertResults table.</summary>
     public const string TableName = "AlertResults";
+
+    /// <summary>The AlertRequestingAppIds table.</summary>
     public const string JoinTableName = "AlertRequestingAppIds";
+
+    /// <summary>The primary key column.</summary>
     public const string PrimaryKeyColumnName = RecordId.Id;
+
+    /// <summary>The ClientAppId column.</summary>
     public const string ClientAppId = nameof(ClientAppId);
+
+    /// <summary>The DatatypeId column.</summary>
     public const string DatatypeId = nameof(DatatypeId);
+
+    /// <summary>The ItemId column.</summary>
     public const string ItemId = nameof(ItemId);
 
     /// <summary>
@@ -38,7 +64,10 @@ public static class SavedAlertData
 /// </summary>
 public static class InstrumentedRequestingAppIds
 {
+    /// <summary>The AnalysisResultsRowId column.</summary>
     public const string AnalysisResultsRowId = nameof(AnalysisResultsRowId);
+
+    /// <summary>The AlertResultsRowId column.</summary>
     public const string AlertResultsRowId = nameof(AlertResultsRowId);
 }
 
@@ -47,6 +76,7 @@ public static class InstrumentedRequestingAppIds
 /// </summary>
 public static class ItemInstrumentedData
 {
+    /// <summary>The InstrumentationResultsRowId column.</summary>
     public const string InstrumentationResultsRowId = nameof(InstrumentationResultsRowId);
 }
 
@@ -55,5 +85,6 @@ public static class ItemInstrumentedData
 /// </summary>
 public static class RecordId
 {
+    /// <summary>The Id column.</summary>
     public const string Id = nameof(Id);
 }
