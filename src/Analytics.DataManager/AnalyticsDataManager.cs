@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
@@ -171,7 +172,7 @@ namespace Torritix.TechHub.Analytics.DataManager
             var value = row[AnalyticsDataFields.CollectionDetails];
             if (value != null && !Convert.IsDBNull(value))
             {
-                collectionDetails = (double)value;
+                collectionDetails = double.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed) ? parsed : null;
             }
 
             var alertResult = new AlertResult((Guid)row.GetMandatoryGuidField(AnalyticsDataFields.AlertId), row.GetMandatoryDateTimeOffsetField(AnalyticsDataFields.Timestamp),

@@ -148,7 +148,8 @@ public class AnalysisDataTests
     {
         await using var host = await PluginHost.StartAsync();
         var itemId = NewItemId();
-        InsertEvent(host, 1, Client1, itemId, Noon, "CAST('{\"load\":5}' AS BLOB)");
+        InsertEvent(host, 1, Client1, itemId, Noon, "NULL");
+        InsertEvent(host, 6, Client1, itemId, Noon, "CAST('{\"load\":5}' AS BLOB)");
         InsertEvent(host, 2, Client2, itemId, Noon, "NULL");
         InsertEvent(host, 3, Client1, NewItemId(), Noon, "NULL");
         InsertEvent(host, 4, Client1, itemId, To.AddHours(1), "NULL");
@@ -156,9 +157,9 @@ public class AnalysisDataTests
 
         var events = await host.Plugin.RetrieveAnalysisDatatypesAsync(Client1, Cpu, itemId, From, To).Cast<AnalysisDatatypeItem>().ToListAsync();
 
-        Assert.Equal(new long[] { 1, 5 }, events.Select(e => e.Id));
-        Assert.Equal(5, ((JObject)events[0].Content!)["load"]!.Value<int>());
-        Assert.Null(events[1].Content);
+        Assert.Equal(new long[] { 1, 5, 6 }, events.Select(e => e.Id)); // a row with no content doesn't end the events
+        Assert.Null(events[0].Content);
+        Assert.Equal(5, ((JObject)events[2].Content!)["load"]!.Value<int>());
         Assert.All(events, e => Assert.Equal((itemId, Noon), (e.Item!.ItemId, e.Item.Timestamp)));
     }
 

@@ -73,16 +73,16 @@ public class RequestsStateAndProfilesTests
     }
 
     [Fact]
-    public async Task The_explicit_retrieve_returns_the_first_matching_request_expired_or_not()
+    public async Task The_explicit_retrieve_returns_every_matching_request_expired_or_not()
     {
         await using var host = await PluginHost.StartAsync();
-        var expired = Request(ItemId.All, expired: true);
-        await SaveAsync(host, expired, Request(Cpu));
+        var (expired, current) = (Request(ItemId.All, expired: true), Request(ItemId.All));
+        await SaveAsync(host, expired, Request(Cpu), current);
         var management = (IDataManagement)host.Plugin;
 
-        var request = Assert.Single(await management.RetrieveCustomAlertRequestsAsync(Client, Datatype, ItemId.All, CancellationToken.None).ToListAsync());
-        Assert.Equal(expired.RequestId, request.RequestId);
-        Assert.Equal(expired.Parameters!.Values, request.Parameters!.Values);
+        var requests = await management.RetrieveCustomAlertRequestsAsync(Client, Datatype, ItemId.All, CancellationToken.None).ToListAsync();
+        Assert.Equal(new[] { expired.RequestId, current.RequestId }.ToHashSet(), requests.Select(r => r.RequestId).ToHashSet());
+        Assert.Equal(expired.Parameters!.Values, requests.Single(r => r.RequestId == expired.RequestId).Parameters!.Values);
         Assert.Empty(await management.RetrieveCustomAlertRequestsAsync(new ClientAppId(Guid.NewGuid()), Datatype, Cpu, CancellationToken.None).ToListAsync());
     }
 

@@ -110,7 +110,7 @@ namespace Torritix.TechHub.Analytics.DataManager
                     if (bytes == null)
                     {
                         yield return new AnalysisDatatypeItem {Item = analysisNotificationItem, Result = null, Id = id};
-                        break;
+                        continue;
                     }
 
                     var items = TypeSafeDispatcher.GetTyped(analysisNotificationItem.Datatype.Content, bytes);

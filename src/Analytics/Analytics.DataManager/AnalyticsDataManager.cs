@@ -103,11 +103,14 @@ public sealed partial class AnalyticsDataManager : BaseDataManager,
 
         if (firstRowSet != null)
         {
-            CustomAlertRequestData? data = ItemSerializerNonGeneric.RehydrateCustomAlertRequest(firstRowSet);
-
-            if (data?.Parameters != null)
+            foreach (DataRow row in dataSet!.Tables[0].Rows)
             {
-                yield return data;
+                CustomAlertRequestData? data = ItemSerializerNonGeneric.RehydrateCustomAlertRequest(row);
+
+                if (data?.Parameters != null)
+                {
+                    yield return data;
+                }
             }
         }
         else
