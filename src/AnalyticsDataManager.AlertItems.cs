@@ -15,12 +15,12 @@ using Torritix.TechHub.Sdk.Exceptions.DataManager;
 using Torritix.TechHub.Common;
 using Torritix.TechHub.Common.Attributes;
 using Newtonsoft.Json;
-using SDataManager = Torritix.TechHub.Sdk.Common.Utilities.BaseClasses.BaseDataManager;
+using BaseDataManager = Torritix.TechHub.Sdk.Common.Utilities.BaseClasses.BaseDataManager;
 using IDataManager = Torritix.TechHub.DataManager.Interfaces.IDataManager;
 
 namespace Torritix.TechHub.Analytics.DataManager;
 
-public sealed partial class AnalyticsDataManager : SDataManager, IDataManager,
+public sealed partial class AnalyticsDataManager : BaseDataManager, IDataManager,
     IRegistrationSupport, IStreamingSupport, IInitializationNotificationSupport, IDataManagement, IDatatypeStatePersistence, IConfigurationProfilePersistence
 {
     private async IAsyncEnumerable<(IAlertDatatypeItem Datatype,string Parameters)> InternalGetAlertItemsAsync(
@@ -35,12 +35,12 @@ public sealed partial class AnalyticsDataManager : SDataManager, IDataManager,
 
         try
         {
-            var locToken = linked.Token;
+            var token = linked.Token;
 
-            await _notificationSupport.WaitForStartAsync(locToken);
+            await _notificationSupport.WaitForStartAsync(token);
 
-            var idParam = await CreateParameterAsync("Id", null, DbType.AnsiString, locToken);
-            var rowIdParam = await CreateParameterAsync("AlertResultsRowId", null, DbType.AnsiString, locToken);
+            var idParam = await CreateParameterAsync("Id", null, DbType.AnsiString, token);
+            var rowIdParam = await CreateParameterAsync("AlertResultsRowId", null, DbType.AnsiString, token);
 
             var joinTables = new (IDbDataParameter tableIdParam, IDbDataParameter joinIdParam)[]
             {
@@ -50,21 +50,21 @@ public sealed partial class AnalyticsDataManager : SDataManager, IDataManager,
             // Setup parameters for matching
             List<(IDbDataParameter column, string comparisonOperator)> whereValues =
             [
-                (await CreateParameterAsync("Timestamp", fromTime, locToken), ">="),
-                (await CreateParameterAsync("Timestamp", toTime, locToken), "<="),
-                (await CreateParameterAsync("ClientAppId", clientAppId, locToken), "="),
-                (await CreateParameterAsync("DatatypeId", datatypeId, locToken), "="),
+                (await CreateParameterAsync("Timestamp", fromTime, token), ">="),
+                (await CreateParameterAsync("Timestamp", toTime, token), "<="),
+                (await CreateParameterAsync("ClientAppId", clientAppId, token), "="),
+                (await CreateParameterAsync("DatatypeId", datatypeId, token), "="),
             ];
 
             // Only add if we're using a specific ItemId
             if (itemId.IsSpecific)
             {
-                whereValues.Add((await CreateParameterAsync("ItemId", itemId, locToken), "="));
+                whereValues.Add((await CreateParameterAsync("ItemId", itemId, token), "="));
             }
 
             // Create the dataset
             using var resultsSet = await _dataStore.ReadRecordInnerJoinByReferenceAsync(AlertResults(), AlertRequestingAppIds(), 
-                joinTables, whereValues, "AND", locToken);
+                joinTables, whereValues, "AND", token);
 
             if (resultsSet == null || (resultsSet.Tables?.Count ?? 0) == 0 || resultsSet.Tables[0] == null)
             {
@@ -74,10 +74,10 @@ public sealed partial class AnalyticsDataManager : SDataManager, IDataManager,
             foreach (var row in resultsSet.Tables[0].AsEnumerable())
             {
                 // Extract the parameter string used to select these results
-                var paramList = (row.Field<string>("Parameters"));
+                var parameters = (row.Field<string>("Parameters"));
 
                 // Build the datatype item instance for this item
-                yield return new (await GetDataTypeItemFromRowAsync(row, locToken),paramList);
+                yield return new (await GetDataTypeItemFromRowAsync(row, token),parameters);
             }
         }
         finally

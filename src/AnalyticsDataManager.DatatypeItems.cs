@@ -10,12 +10,12 @@ public sealed partial class AnalyticsDataManager
 
         await WaitToReadAsync(ct);
 
-        var timestamp1Select = await CreateParameterAsync("Timestamp", from, ct);
-        var timestamp2Select = await CreateParameterAsync("Timestamp", to, ct);
+        var fromSelect = await CreateParameterAsync("Timestamp", from, ct);
+        var toSelect = await CreateParameterAsync("Timestamp", to, ct);
         var datatypeSelect = await CreateParameterAsync("DatatypeId", datatypeId, ct);
         var where = new List<(IDbDataParameter, string)>{
-                        (timestamp1Select, GreaterThanOrEqual),
-                        (timestamp2Select, LessThanOrEqual),
+                        (fromSelect, GreaterThanOrEqual),
+                        (toSelect, LessThanOrEqual),
                         (datatypeSelect, Equal) };
 
         if (itemId is { IsSpecific: true })

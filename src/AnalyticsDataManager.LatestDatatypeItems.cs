@@ -16,19 +16,19 @@ public sealed partial class AnalyticsDataManager : BaseDataManager, IDataManager
 
         await _notificationSupport.WaitForStartAsync(ct);
 
-        var resultsRowID = await CreateParameterAsync("Id", null, DbType.AnsiString, ct);
-        var analysisResultsRowID = await CreateParameterAsync("AnalysisResultsRowId", null, DbType.AnsiString, ct);
+        var resultsRowId = await CreateParameterAsync("Id", null, DbType.AnsiString, ct);
+        var analysisResultsRowId = await CreateParameterAsync("AnalysisResultsRowId", null, DbType.AnsiString, ct);
 
-        var joinOn = new (IDbDataParameter, IDbDataParameter)[] { (resultsRowID, analysisResultsRowID) };
+        var joinOn = new (IDbDataParameter, IDbDataParameter)[] { (resultsRowId, analysisResultsRowId) };
 
-        var timestamp1Select = await CreateParameterAsync("Timestamp", fromTime, ct);
-        var timestamp2Select = await CreateParameterAsync("Timestamp", toTime, ct);
-        var clientappSelect = await CreateParameterAsync("ClientAppId", clientAppId, ct);
+        var fromSelect = await CreateParameterAsync("Timestamp", fromTime, ct);
+        var toSelect = await CreateParameterAsync("Timestamp", toTime, ct);
+        var clientAppSelect = await CreateParameterAsync("ClientAppId", clientAppId, ct);
         var datatypeSelect = await CreateParameterAsync("DatatypeId", datatypeId, ct);
         var where = new List<(IDbDataParameter, string)>{
-                        (timestamp1Select, ">="),
-                        (timestamp2Select, "<="),
-                        (clientappSelect, "="),
+                        (fromSelect, ">="),
+                        (toSelect, "<="),
+                        (clientAppSelect, "="),
                         (datatypeSelect, "=") };
         if (itemId is { IsSpecific : true })
         {

@@ -99,9 +99,9 @@ public sealed partial class AnalyticsDataManager : BaseDataManager,
 
         using DataSet? dataSet = await _dataStore.ReadRecordByReferenceAsync(CustomAlerts(), parameters, cancellationToken: cts.Token);
 
-        DataRow? firstRowSet = dataSet?.Tables[0].Rows.Count == 0 || dataSet?.Tables[0].Rows[0] == null ? null : dataSet.Tables[0].Rows[0];
+        DataRow? firstRow = dataSet?.Tables[0].Rows.Count == 0 || dataSet?.Tables[0].Rows[0] == null ? null : dataSet.Tables[0].Rows[0];
 
-        if (firstRowSet != null)
+        if (firstRow != null)
         {
             foreach (DataRow row in dataSet!.Tables[0].Rows)
             {
@@ -211,10 +211,10 @@ public sealed partial class AnalyticsDataManager : BaseDataManager,
 
         if ((result?.Tables[0].Rows.Count ?? 0) > 0)
         {
-            foreach (var item in result.Tables[0].AsEnumerable())
+            foreach (var row in result.Tables[0].AsEnumerable())
             {
-                IAlertDatatypeItem? alertDatatypeItem = await GetDataTypeItemFromRowAsync(item, cts.Token);
-                string clientAppIdList = await LoadAlertRequestingAppIdsAsync(item.GetIntegerField(SavedAlertData.PrimaryKeyColumnName), cts.Token);
+                IAlertDatatypeItem? alertDatatypeItem = await GetDataTypeItemFromRowAsync(row, cts.Token);
+                string clientAppIdList = await LoadAlertRequestingAppIdsAsync(row.GetIntegerField(SavedAlertData.PrimaryKeyColumnName), cts.Token);
 
                 if (alertDatatypeItem != null)
                 {
@@ -299,8 +299,8 @@ public sealed partial class AnalyticsDataManager : BaseDataManager,
             foreach (ClientAppId clientAppId in item.ClientAppIds)
             {
                 IDbDataParameter paramClientAppId = await CreateParameterAsync(nameof(ClientAppId), clientAppId, ct);
-                paramItemId = await CreateParameterAsync(nameof(InstrumentedRequestingAppIds.AnalysisResultsRowId), rowId, DbType.Int64, ct);
-                IDbDataParameter[] param = { paramClientAppId, paramItemId };
+                IDbDataParameter paramRowId = await CreateParameterAsync(nameof(InstrumentedRequestingAppIds.AnalysisResultsRowId), rowId, DbType.Int64, ct);
+                IDbDataParameter[] param = { paramClientAppId, paramRowId };
 
                 if (await _dataStore.CreateRecordByReferenceAsync(AnalysisRequestingAppIds(), param, ct) != 1)
                 {
@@ -319,11 +319,11 @@ public sealed partial class AnalyticsDataManager : BaseDataManager,
                         """)]
     private async Task SaveRequestingAlertAppIdsAsync(IEnumerable<(ItemAndAppIds<IAlertDatatypeItem>, IAlertParameters)> items, CancellationToken ct)
     {
-        foreach ((ItemAndAppIds<IAlertDatatypeItem> Item1, IAlertParameters Params) item in items)
+        foreach ((ItemAndAppIds<IAlertDatatypeItem> AlertItem, IAlertParameters Params) item in items)
         {
-            IDbDataParameter paramAlertId = await CreateParameterAsync(nameof(IAlertDatatypeItem.AlertId), item.Item1.Item.AlertId, ct);
-            IDbDataParameter paramItemId = await CreateParameterAsync(nameof(ItemId), item.Item1.Item.ItemId, ct);
-            IDbDataParameter paramParams = await CreateParameterAsync("Parameters", JsonConvert.SerializeObject(item.Item2), ct);
+            IDbDataParameter paramAlertId = await CreateParameterAsync(nameof(IAlertDatatypeItem.AlertId), item.AlertItem.Item.AlertId, ct);
+            IDbDataParameter paramItemId = await CreateParameterAsync(nameof(ItemId), item.AlertItem.Item.ItemId, ct);
+            IDbDataParameter paramParams = await CreateParameterAsync("Parameters", JsonConvert.SerializeObject(item.Params), ct);
 
             (IDbDataParameter Param, string Operator)[] parameters =
             {
@@ -338,17 +338,17 @@ public sealed partial class AnalyticsDataManager : BaseDataManager,
 
             if (row == null)
             {
-                _log.Error($"Failed to retrieve the row for a record we inserted: {item.Item1.Item.ItemId}, {item.Item1.Item.AlertId}");
+                _log.Error($"Failed to retrieve the row for a record we inserted: {item.AlertItem.Item.ItemId}, {item.AlertItem.Item.AlertId}");
                 continue;
             }
 
             long rowId = row.GetIntegerField(nameof(RecordId.Id));
 
-            foreach (ClientAppId clientAppId in item.Item1.ClientAppIds)
+            foreach (ClientAppId clientAppId in item.AlertItem.ClientAppIds)
             {
                 IDbDataParameter paramClientAppId = await CreateParameterAsync(nameof(ClientAppId), clientAppId, ct);
-                paramItemId = await CreateParameterAsync(nameof(InstrumentedRequestingAppIds.AlertResultsRowId), rowId, DbType.Int64, ct);
-                IDbDataParameter[] param = { paramClientAppId, paramItemId };
+                IDbDataParameter paramRowId = await CreateParameterAsync(nameof(InstrumentedRequestingAppIds.AlertResultsRowId), rowId, DbType.Int64, ct);
+                IDbDataParameter[] param = { paramClientAppId, paramRowId };
 
                 if (await _dataStore.CreateRecordByReferenceAsync(AlertRequestingAppIds(), param, ct) != 1)
                 {
@@ -398,7 +398,7 @@ public sealed partial class AnalyticsDataManager : BaseDataManager,
 
     #endregion
 
-    #region Internal Methods
+    #region Analysis Links
 
     [SuppressMessage("StyleCop.CSharp.MaintainabilityRules", "SA1118:Parameter should not span multiple lines",
         Justification = "This pretty clearly identifies the value pairs so I left it as is.")]
@@ -441,9 +441,9 @@ public sealed partial class AnalyticsDataManager : BaseDataManager,
         });
     }
 
-    #endregion Internal Methods
+    #endregion Analysis Links
 
-    #region Public Datatype Methods
+    #region Datatype State Methods
 
     private async Task SaveDatatypeStateAsync(DatatypeId datatypeId, string name, Version version, DatatypeState datatypeState, CancellationToken ct)
     {
@@ -488,14 +488,14 @@ public sealed partial class AnalyticsDataManager : BaseDataManager,
         await _notificationSupport.WaitForStartAsync(linkedTokenSource.Token);
 
         // Check to see if the state already exists...
-        IDbDataParameter paramConfigurationKey = await CreateParameterAsync(nameof(DatatypeId), datatypeId, cancellationToken);
+        IDbDataParameter paramDatatypeId = await CreateParameterAsync(nameof(DatatypeId), datatypeId, cancellationToken);
 
-        (IDbDataParameter Param, string Operator)[] response =
+        (IDbDataParameter Param, string Operator)[] criteria =
         {
-            (paramConfigurationKey, "=")
+            (paramDatatypeId, "=")
         };
 
-        using DataSet? dataSet = await _dataStore.ReadRecordByReferenceAsync(Datatypes(), response, cancellationToken: linkedTokenSource.Token);
+        using DataSet? dataSet = await _dataStore.ReadRecordByReferenceAsync(Datatypes(), criteria, cancellationToken: linkedTokenSource.Token);
 
         int count = dataSet!.Tables[0].Rows.Count;
 

@@ -36,14 +36,14 @@ namespace Torritix.TechHub.Analytics.DataManager
         public async IAsyncEnumerable<(long Id, IAlertDatatypeItem Datatype, string Parameters)> RetrieveSavedAlertDataWithIdsAsync(DatatypeId datatypeId, ItemId itemId, DateTimeOffset from, DateTimeOffset to,
             [EnumeratorCancellation] CancellationToken cancellationToken = default)
         {
-            using var indexedCts = LinkToken(cancellationToken);
-            cancellationToken = indexedCts.Token;
+            using var linkedCts = LinkToken(cancellationToken);
+            cancellationToken = linkedCts.Token;
             await _notificationSupport.WaitForStartAsync(cancellationToken);
             #region debug
-            var collected = itemId.IsAll ? 
+            var itemIdText = itemId.IsAll ? 
                 "all item id" :
                 $"item id {itemId}";
-            _log.Trace($"Retrieving collection by {datatypeId} with {collected} from {from} to {to}.");
+            _log.Trace($"Retrieving collection by {datatypeId} with {itemIdText} from {from} to {to}.");
             #endregion
             var criteria = new[]
                 {
@@ -81,8 +81,8 @@ namespace Torritix.TechHub.Analytics.DataManager
         public async IAsyncEnumerable<IAnalysisDatatypeItem> RetrieveAnalysisDatatypesAsync(ClientAppId clientAppId, DatatypeId datatypeId, ItemId itemId, DateTimeOffset fromTime, DateTimeOffset toTime,
             [EnumeratorCancellation] CancellationToken cancellationToken = default)
         {
-            var indexedCts = LinkToken(cancellationToken);
-            cancellationToken = indexedCts.Token;
+            var linkedCts = LinkToken(cancellationToken);
+            cancellationToken = linkedCts.Token;
             await _notificationSupport.WaitForStartAsync(cancellationToken);
             var criteria = new (IDbDataParameter Parameter, ReadOperations Operation)[]
                     {
@@ -113,8 +113,8 @@ namespace Torritix.TechHub.Analytics.DataManager
                         continue;
                     }
 
-                    var items = TypeSafeDispatcher.GetTyped(analysisNotificationItem.Datatype.Content, bytes);
-                    yield return new AnalysisDatatypeItem { Item = analysisNotificationItem, Content = items, Id = id };
+                    var content = TypeSafeDispatcher.GetTyped(analysisNotificationItem.Datatype.Content, bytes);
+                    yield return new AnalysisDatatypeItem { Item = analysisNotificationItem, Content = content, Id = id };
                 }
             }
         }

@@ -32,14 +32,14 @@ public sealed partial class AnalyticsDataManager : BaseDataManager, IDataManager
         var idsText = itemId.IsAll ? "all item id" : $"item id {itemId}";
         _log.Trace($"Retrieving collection by {datatypeId} with {idsText} from {from} to {to}.");
 
-        var p = new List<(IDbDataParameter Parameter, string Operator)>
+        var parameters = new List<(IDbDataParameter Parameter, string Operator)>
         {(await CreateParameterAsync("DatatypeId", datatypeId, token), "=")};
-        if (!itemId.IsAll) p.Add((await CreateParameterAsync("ItemId", itemId, token), "="));
+        if (!itemId.IsAll) parameters.Add((await CreateParameterAsync("ItemId", itemId, token), "="));
 
-        p.Add((await CreateParameterAsync("Timestamp", from, token), ">="));
-        p.Add((await CreateParameterAsync("Timestamp", to, token), "<="));
+        parameters.Add((await CreateParameterAsync("Timestamp", from, token), ">="));
+        parameters.Add((await CreateParameterAsync("Timestamp", to, token), "<="));
 
-        var criteria = p.Where(p => p.Parameter is not null || p.Operator is not null);
+        var criteria = parameters.Where(p => p.Parameter is not null || p.Operator is not null);
 
         using DataSet? resultSet = await _dataStore.ReadRecordByReferenceAsync(AnalysisResults(), criteria, "AND", token);
         DataTable? table = resultSet.Tables[0];

@@ -44,7 +44,7 @@ public sealed partial class AnalyticsDataManager : BaseDataManager, IDataManager
 
             await _notificationSupport.WaitForStartAsync(linkedCancellationToken);
 
-            _log.Trace($"{nameof(LoadCustomAlertRequestsAsync)}: Retrieving custom alert requests by client {clientAppId}...");
+            _log.Trace($"{nameof(RetrieveCustomAlertRequestsAsync)}: Retrieving custom alert requests by client {clientAppId}...");
 
 
             var clientAppIdParam = await CreateParameterAsync(StorageFields.ClientAppId, clientAppId, linkedCancellationToken);
@@ -68,7 +68,7 @@ public sealed partial class AnalyticsDataManager : BaseDataManager, IDataManager
                 var dataRow = dataTableEnumerator.Current;
                 var clientApp = new ClientAppId(dataRow.Field<string>(StorageFields.ClientAppId));
                 var dataTypeId = new DatatypeId(dataRow.Field<string>(StorageFields.DatatypeId));
-                var item = ItemIdFromString(dataRow.Field<string>(StorageFields.ItemId));
+                var rowItemId = ItemIdFromString(dataRow.Field<string>(StorageFields.ItemId));
                 var parameters = dataRow.Field<string>(StorageFields.Parameters);
                 var requestId = new CustomAlertRequestId(dataRow.Field<string>(StorageFields.RequestId));
                 var received = await _dataStore.ParseDateTimeDbFormatAsync(dataRow.Field<string>(StorageFields.Received), linkedCancellationToken);
@@ -82,7 +82,7 @@ public sealed partial class AnalyticsDataManager : BaseDataManager, IDataManager
                 customAlertRequestData = CustomAlertRequestData.Create(
                     clientApp,
                     dataTypeId,
-                    item,
+                    rowItemId,
                     parameters,
                     requestId,
                     received,
@@ -143,19 +143,19 @@ public sealed partial class AnalyticsDataManager : BaseDataManager, IDataManager
                 var alertId = new LogSearchAlertId(dataRow.Field<string>(StorageFields.AlertId));
                 var clientApp = new ClientAppId(dataRow.Field<string>(StorageFields.ClientAppId));
                 var dataTypeId = new DatatypeId(dataRow.Field<string>(StorageFields.DatatypeId));
-                var item = ItemIdFromString(dataRow.Field<string>(StorageFields.ItemId));
+                var rowItemId = ItemIdFromString(dataRow.Field<string>(StorageFields.ItemId));
                 var eventName = dataRow.Field<string>(StorageFields.EventName);
                 var failureProbability = dataRow.Field<int?>(StorageFields.FailureProbability);
                 var remainingUsefulness = dataRow.Field<int?>(StorageFields.RemainingUsefulness);
                 var sourceReported = await _dataStore.ParseDateTimeDbFormatAsync(dataRow.Field<string>(StorageFields.SourceReported), linkedCancellationToken);
                 var reported = await _dataStore.ParseDateTimeDbFormatAsync(dataRow.Field<string>(StorageFields.ReportedTime), linkedCancellationToken);
 
-                var item2 = new AlertDatatypeItem(
+                var alertItem = new AlertDatatypeItem(
                         alertId,
                         clientApp,
                         dataTypeId,
                         itemId,
-                        item,
+                        rowItemId,
                         eventName,
                         dataRow.Field<string>(StorageFields.Parameters),
                         dataRow.Field<string>(StorageFields.Details),
@@ -168,8 +168,8 @@ public sealed partial class AnalyticsDataManager : BaseDataManager, IDataManager
                         remainingUsefulness,
                         dataRow.Field<string>(StorageFields.RemainingUsefulnessDescription)
                 );
-                var report = GenerateAlertReport(item2);
-                yield return (item2, report);
+                var report = GenerateAlertReport(alertItem);
+                yield return (alertItem, report);
             }
         }
         finally
