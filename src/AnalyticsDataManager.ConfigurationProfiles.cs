@@ -18,7 +18,6 @@ using Torritix.TechHub.Sdk.Metadata;
 using Microsoft.Extensions.Logging;
 using SdkConstants = Torritix.TechHub.Sdk.Common.Constants;
 using Torritix.TechHub.Sdk.Common.Configurations;
-using Torritix.TechHub.Sdk.Common.PluginInterfaces.ClientRequestHandler;
 
 namespace Torritix.TechHub.Analytics.DataManager
 {

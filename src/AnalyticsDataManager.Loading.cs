@@ -34,20 +34,20 @@ public sealed partial class AnalyticsDataManager : BaseDataManager, IDataManager
     /// </returns>
     public async Task<IEnumerable<CustomAlertRequestData>> LoadCustomAlertRequestsAsync(CancellationToken cancellationToken)
     {
-        using var ct = LinkToken(cancellationToken);
-        var token = ct.Token;
+        using var cts = LinkToken(cancellationToken);
+        var token = cts.Token;
 
         await _notificationSupport.WaitForStartAsync(token);
 
         _log.Trace("LoadCustomAlertRequestsAsync: Restoring custom alert requests...");
 
         var expires = await CreateParameterAsync("Expires", DateTimeOffset.UtcNow, token);
-        var parms = new[]
+        var criteria = new[]
         {
             (expires, ">")
         };
 
-        using var requestSet = await _dataStore.ReadRecordByReferenceAsync(CustomAlerts(), parms, null, token);
+        using var requestSet = await _dataStore.ReadRecordByReferenceAsync(CustomAlerts(), criteria, null, token);
         var requests = requestSet?.Tables?[0]?.AsEnumerable();
 
         if (requests == null)
@@ -154,22 +154,21 @@ public sealed partial class AnalyticsDataManager : BaseDataManager, IDataManager
     private async IAsyncEnumerable<(IAlertDatatypeItem, string?)> GetAlertListAsync(DatatypeId? datatypeId, DateTimeOffset fromTime,
                                                                                     DateTimeOffset toTime, [EnumeratorCancellation] CancellationToken ct = default)
     {
-        var parms = new List<(IDbDataParameter, string)>();
+        var criteria = new List<(IDbDataParameter, string)>();
 
-        var param = await CreateParameterAsync("DatatypeId", datatypeId, ct);
-        parms.Add((param, "="));
+        var datatypeParam = await CreateParameterAsync("DatatypeId", datatypeId, ct);
+        criteria.Add((datatypeParam, "="));
 
         var fromParam = await CreateParameterAsync("FromTime", fromTime, ct);
-        parms.Add((fromParam, ">="));
+        criteria.Add((fromParam, ">="));
 
         var toParam = await CreateParameterAsync("ToTime", toTime, ct);
-        parms.Add((toParam, "<="));
+        criteria.Add((toParam, "<="));
 
         var alertTypeParam = await CreateParameterAsync("AlertType", 1L, DbType.Int64, ct);
-        parms.Add((alertTypeParam, "="));
+        criteria.Add((alertTypeParam, "="));
 
-        var expandedParameters = parms.ToArray();
-        using DataSet alerts = await _dataStore.ReadRecordByReferenceAsync(AlertResults(), expandedParameters, "AND", ct);
+        using DataSet alerts = await _dataStore.ReadRecordByReferenceAsync(AlertResults(), criteria, "AND", ct);
 
         var table = alerts.Tables[0];
         if (table?.Rows?.Count is null or 0 || table.Rows[0] == null)

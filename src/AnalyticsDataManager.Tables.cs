@@ -55,10 +55,10 @@ namespace Torritix.TechHub.Analytics.DataManager
 
             _log.Trace($@"{nameof(LoadDatatypeStateAsync)}: Restoring datatype {datatypeId} state ...");
 
-            var ct = await CreateParameterAsync(AnalyticsDataFields.DatatypeId, datatypeId, cancellationToken);
+            var datatypeIdParam = await CreateParameterAsync(AnalyticsDataFields.DatatypeId, datatypeId, cancellationToken);
             var parameters = new[]
             {
-                (ct, "="),
+                (datatypeIdParam, "="),
             };
             using var ds = await _dataStore.ReadRecordByReferenceAsync(Datatypes(), parameters, null, linkedTokenSource.Token);
             var table = ds.Tables[0];
@@ -77,8 +77,6 @@ namespace Torritix.TechHub.Analytics.DataManager
         private async Task AddConfigurationProfilesAsync(List<ConfigurationProfile> configProfiles, CancellationToken ct)
         {
             await _configurationProfiles!.AddConfigurationProfilesAsync(configProfiles, ct);
-
-            return;
         }
 
         /// <summary>
@@ -142,9 +140,9 @@ namespace Torritix.TechHub.Analytics.DataManager
             {
                 var alertDatatypeItem = await GetDataTypeItemFromRowAsync(alertRow, linkedTokenSource.Token);
 
-                var datatypeIds = await LoadAlertRequestingAppIdsAsync((long)alertRow.GetIntegerField(AnalyticsDataFields.Id)!, linkedTokenSource.Token);
+                var requestingAppIds = await LoadAlertRequestingAppIdsAsync(alertRow.GetIntegerField(AnalyticsDataFields.Id), linkedTokenSource.Token);
 
-                yield return new(alertDatatypeItem, datatypeIds);
+                yield return new(alertDatatypeItem, requestingAppIds);
             }
             _log.Trace("Finishing LoadDailyAlertdataAsync.");
         }
@@ -187,7 +185,7 @@ namespace Torritix.TechHub.Analytics.DataManager
 
         private async Task CreateAnalyticsTablesAsync(CancellationToken cancellationToken = default)
         {
-            // AnalyticsDataFields
+            // AnalysisResults
             var resultsColumns = new ColumnInfo[]
                 {
                     new(AnalyticsDataFields.Id, typeof(long), ColumnConstraint.PrimaryKey),
@@ -240,9 +238,9 @@ namespace Torritix.TechHub.Analytics.DataManager
 
             _analysisRequestingAppIds = await _dataStore.CreateTableReferenceAsync("AnalysisRequestingAppIds", new VersionInfo(0, 0, 0, 1), appIdColumns, CreationDisposition.CreateIfNotExists, cancellationToken);
 
-            var param1 = await CreateParameterAsync(AnalyticsDataFields.ClientAppId, null, DbType.AnsiString, cancellationToken);
-            var param2 = await CreateParameterAsync(AnalyticsDataFields.AnalysisResultsRowId, null, DbType.AnsiString, cancellationToken);
-            var parameters = new[] { param1, param2 };
+            var clientAppIdParam = await CreateParameterAsync(AnalyticsDataFields.ClientAppId, null, DbType.AnsiString, cancellationToken);
+            var rowIdParam = await CreateParameterAsync(AnalyticsDataFields.AnalysisResultsRowId, null, DbType.AnsiString, cancellationToken);
+            var parameters = new[] { clientAppIdParam, rowIdParam };
             await _dataStore.AddIndexByReferenceAsync(_analysisRequestingAppIds, parameters, UniqueIndexBehavior.CreateIfUnique, cancellationToken);
 
             var alertAppIdColumns = new ColumnInfo[]
@@ -253,9 +251,9 @@ namespace Torritix.TechHub.Analytics.DataManager
 
             _alertRequestingAppIds = await _dataStore.CreateTableReferenceAsync("AlertRequestingAppIds", new VersionInfo(0, 0, 0, 1), alertAppIdColumns, CreationDisposition.CreateIfNotExists, cancellationToken);
 
-            param1 = await CreateParameterAsync(AnalyticsDataFields.ClientAppId, null, DbType.AnsiString, cancellationToken);
-            param2 = await CreateParameterAsync(AnalyticsDataFields.AlertResultsRowId, null, DbType.AnsiString, cancellationToken);
-            parameters = new[] { param1, param2 };
+            clientAppIdParam = await CreateParameterAsync(AnalyticsDataFields.ClientAppId, null, DbType.AnsiString, cancellationToken);
+            rowIdParam = await CreateParameterAsync(AnalyticsDataFields.AlertResultsRowId, null, DbType.AnsiString, cancellationToken);
+            parameters = new[] { clientAppIdParam, rowIdParam };
             await _dataStore.AddIndexByReferenceAsync(_alertRequestingAppIds, parameters, UniqueIndexBehavior.CreateIfUnique, cancellationToken);
 
             var analysisReferenceColumns = new ColumnInfo[]
@@ -267,14 +265,14 @@ namespace Torritix.TechHub.Analytics.DataManager
             _analysisIdsReference = await _dataStore.CreateTableReferenceAsync(AnalyticsDataFields.AnalysisIdsReferenceName, new VersionInfo(0, 0, 0, 4), analysisReferenceColumns, CreationDisposition.CreateIfNotExists, cancellationToken);
 
 
-            var analysisIdsColumns = new ColumnInfo[]
+            var alertReferenceColumns = new ColumnInfo[]
                 {
                     new(AnalyticsDataFields.AlertId, typeof(Guid), ColumnConstraint.NotNull),
                     new(AnalyticsDataFields.TableName, typeof(string), ColumnConstraint.NotNull),
                     new(AnalyticsDataFields.ResultsRowId, typeof(long), ColumnConstraint.NotNull)
                 };
 
-            _alertIdsReference = await _dataStore.CreateTableReferenceAsync(AnalyticsDataFields.AlertIdsReferenceName, new VersionInfo(0, 0, 0, 2), analysisIdsColumns, CreationDisposition.CreateIfNotExists, cancellationToken);
+            _alertIdsReference = await _dataStore.CreateTableReferenceAsync(AnalyticsDataFields.AlertIdsReferenceName, new VersionInfo(0, 0, 0, 2), alertReferenceColumns, CreationDisposition.CreateIfNotExists, cancellationToken);
 
 
             // Datatypes

@@ -76,7 +76,7 @@ public sealed partial class AnalyticsDataManager : BaseDataManager, IDataManager
     
     private readonly InitializationNotificationSupport _notificationSupport;
 
-     private readonly List<ClientApplication> _knownApplications =
+    private readonly List<ClientApplication> _knownApplications =
         [..KnownApplications, new ClientApplication(new ClientAppId("{675f1370-b7ce-4113-8d6e-a128ee3bb74b}"), "SampleSubAgent")];
 
     private readonly List<ConfigurationProfile> _knownConfigurationProfiles =
@@ -229,13 +229,13 @@ public sealed partial class AnalyticsDataManager : BaseDataManager, IDataManager
             .Info("Retrieving saved analysis data for an interval...").L;
         log.Trace("Retrieving saved analysis data for a time interval...");
 
-        var ns = NameSpaces.DatatypeReference(datatypeId);
-        var r = await NameSpaces.GetResource(ns, _dataStore, ct);
+        var nameSpace = NameSpaces.DatatypeReference(datatypeId);
+        var resource = await NameSpaces.GetResource(nameSpace, _dataStore, ct);
         var fromStr = from.ToUtcFormatString();
         var toStr = to.ToUtcFormatString();
 
         var selectByTimestampParams = await this.GetItemTimestampParametersAsync(itemId, from, to, ct);
-        await foreach ((long rowId, ITimestampItem item) in r
+        await foreach ((long rowId, ITimestampItem item) in resource
             .SelectAsync<ITimestampItem>(selectByTimestampParams, ct))
         {
             log.Parameters(item.ItemId)
@@ -255,16 +255,15 @@ public sealed partial class AnalyticsDataManager : BaseDataManager, IDataManager
 
         _log.Parameters(datatypeId).Trace("Loading daily analysis data for a time interval...");
 
-        var ns = NameSpaces.DatatypeReference(datatypeId);
-        var r = await NameSpaces.GetResource(ns, _dataStore, ct);
+        var nameSpace = NameSpaces.DatatypeReference(datatypeId);
+        var resource = await NameSpaces.GetResource(nameSpace, _dataStore, ct);
 
         var selectByTimestampParams = new List<IDbDataParameter>();
         selectByTimestampParams.Add(await CreateParameterAsync(nameof(fromTime), fromTime, ct));
         selectByTimestampParams.Add(await CreateParameterAsync(nameof(toTime), toTime, ct));
 
-        await foreach ((string itemId, _) in r.SelectDistinctByTimestampItemAsync(selectByTimestampParams, ct))
+        await foreach ((string itemUriStr, _) in resource.SelectDistinctByTimestampItemAsync(selectByTimestampParams, ct))
         {
-            var itemUriStr = itemId;
             var itemGuid = QueryString.Parse(itemUriStr)[QueryStringParameterNames.Guid];
 
             if (itemGuid is null)
@@ -273,8 +272,8 @@ public sealed partial class AnalyticsDataManager : BaseDataManager, IDataManager
                 continue;
             }
 
-            var itemId1 = new ItemId(itemGuid);
-            var data = RetrieveSavedAnalysisDataAsync(datatypeId, itemId1, fromTime, toTime, ct);
+            var itemId = new ItemId(itemGuid);
+            var data = RetrieveSavedAnalysisDataAsync(datatypeId, itemId, fromTime, toTime, ct);
             await foreach (var item in data)
             {
                 yield return item;
