@@ -120,14 +120,9 @@ namespace Torritix.TechHub.Analytics.DataManager
         }
         #endregion
         #endregion
-
-        #region synchronous events
-        #endregion
         #endregion
 
         #region Sending data
-        #region Common Items
-        #endregion
         #region Asynchronous events
         #region AnalysisDatatypeItem 
 
@@ -139,17 +134,8 @@ namespace Torritix.TechHub.Analytics.DataManager
             (ItemIdParameter, typeof (string)),
         };
         #endregion
-
-
-        #endregion
-        #region Synchronous events
-        #region AlertDatatypeItem
-        #endregion
-        #region AnalysisDatatypeItem 
-        #endregion
         #endregion
 
         #endregion
-
     }
 }
