@@ -81,7 +81,7 @@ namespace Torritix.TechHub.Analytics.DataManager
         public async IAsyncEnumerable<IAnalysisDatatypeItem> RetrieveAnalysisDatatypesAsync(ClientAppId clientAppId, DatatypeId datatypeId, ItemId itemId, DateTimeOffset fromTime, DateTimeOffset toTime,
             [EnumeratorCancellation] CancellationToken cancellationToken = default)
         {
-            var linkedCts = LinkToken(cancellationToken);
+            using var linkedCts = LinkToken(cancellationToken);
             cancellationToken = linkedCts.Token;
             await _notificationSupport.WaitForStartAsync(cancellationToken);
             var criteria = new (IDbDataParameter Parameter, ReadOperations Operation)[]

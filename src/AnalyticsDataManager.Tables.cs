@@ -118,13 +118,15 @@ namespace Torritix.TechHub.Analytics.DataManager
 
             var datatypeIdParam = await CreateParameterAsync(AnalyticsDataFields.DatatypeId, datatypeId, linkedTokenSource.Token);
             var fromTimeParam = await CreateParameterAsync(AnalyticsDataFields.FromTime, fromTime.Date, linkedTokenSource.Token);
+            var toTimeParam = await CreateParameterAsync(AnalyticsDataFields.ToTime, toTime, linkedTokenSource.Token);
 
             _log.Trace($@"{nameof(LoadDailyAlertDataAsync)}: DatatypeId: {datatypeId}, FromTime: {fromTimeParam}");
 
             var parameters = new[]
             {
                 (datatypeIdParam, "="),
-                (fromTimeParam, "=")
+                (fromTimeParam, ">="),
+                (toTimeParam, "<=")
             };
 
             using var ds = await _dataStore.ReadRecordByReferenceAsync(AlertResults(), parameters, null, linkedTokenSource.Token);
@@ -383,7 +385,7 @@ namespace Torritix.TechHub.Analytics.DataManager
 
         private static byte[]? ParseByteArrayValue(string? s)
         {
-            return Convert.IsDBNull(s) ? null : Convert.FromBase64String(s!);
+            return s is null ? null : Convert.FromBase64String(s);
         }
 
         private static ItemId ItemIdFromString(string itemId)

@@ -221,7 +221,7 @@ public sealed partial class AnalyticsDataManager : BaseDataManager, IDataManager
         DateTimeOffset from, DateTimeOffset to,
         [EnumeratorCancellation] CancellationToken cancellationToken)
     {
-        var cts = base.LinkToken(cancellationToken);
+        using var cts = base.LinkToken(cancellationToken);
         var ct = cts.Token;
         await _notificationSupport.WaitForStartAsync(ct);
 
@@ -249,7 +249,7 @@ public sealed partial class AnalyticsDataManager : BaseDataManager, IDataManager
         DateTimeOffset fromTime, DateTimeOffset toTime,
         [EnumeratorCancellation] CancellationToken cancellationToken)
     {
-        var cts = base.LinkToken(cancellationToken);
+        using var cts = base.LinkToken(cancellationToken);
         var ct = cts.Token;
         await _notificationSupport.WaitForStartAsync(ct);
 
@@ -306,12 +306,13 @@ public sealed partial class AnalyticsDataManager : BaseDataManager, IDataManager
                 let items = g.Select(x => x)
                 select (itemId: g.Key, items);
 
+            using var streamCts = base.LinkToken(cancellationToken);
             await base.StreamDataAsync(datatypeId,
                  from o in streamData
                  where o.items.Any()
                  select (o.itemId, o.items.Select(i => i.Item)),
-                 ct);
-        }, ct);
+                 streamCts.Token);
+        }, ct).ContinueWith(t => _log.Error("Streaming the saved analysis data failed").Debug(t.Exception), TaskContinuationOptions.OnlyOnFaulted);
     }
     
     public async IAsyncEnumerable<IAnalysisDatatypeItem> RetrieveSavedAnalysisDataForClientAsync(
@@ -388,7 +389,7 @@ public sealed partial class AnalyticsDataManager : BaseDataManager, IDataManager
         IEnumerable<IAnalysisDatatypeItem> items,
         [EnumeratorCancellation] CancellationToken cancellationToken)
     {
-        var cts = base.LinkToken(cancellationToken);
+        using var cts = base.LinkToken(cancellationToken);
         var ct = cts.Token;
 
         foreach (var item in items)

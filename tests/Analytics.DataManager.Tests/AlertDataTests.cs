@@ -64,18 +64,24 @@ public class AlertDataTests
     }
 
     [Fact]
-    public async Task Daily_alerts_are_those_that_start_the_given_day()
+    public async Task Daily_alerts_are_those_from_the_start_of_the_day_to_the_end_of_the_period()
     {
         await using var host = await PluginHost.StartAsync();
         var today = Alert("cpu?Guid=1");
         var yesterday = Alert("cpu?Guid=2");
         yesterday.FromTime = Day.AddDays(-1);
-        await host.Plugin.SaveAlertDatatypeAsync(Datatype, [(ForApps(today, AppA), Parameters("90")), (ForApps(yesterday, AppB), Parameters("90"))],
-            CancellationToken.None);
+        var later = Alert("cpu?Guid=3");
+        later.FromTime = Day.AddHours(2);
+        var beyond = Alert("cpu?Guid=4");
+        beyond.ToTime = Day.AddDays(2);
+        await host.Plugin.SaveAlertDatatypeAsync(Datatype, [(ForApps(today, AppA), Parameters("90")), (ForApps(yesterday, AppB), Parameters("90")),
+            (ForApps(later, AppB), Parameters("90")), (ForApps(beyond, AppA), Parameters("90"))], CancellationToken.None);
 
-        var (item, apps) = Assert.Single(await host.Plugin.LoadDailyAlertDataAsync(Datatype, Day.AddHours(13), Day.AddHours(23), CancellationToken.None).ToListAsync());
-        AssertSameAlert(today, item);
-        Assert.Equal(AppA.ToString(), apps);
+        var daily = await host.Plugin.LoadDailyAlertDataAsync(Datatype, Day.AddHours(13), Day.AddDays(1), CancellationToken.None).ToListAsync();
+        Assert.Equal(2, daily.Count);
+        AssertSameAlert(today, daily[0].Item1);
+        AssertSameAlert(later, daily[1].Item1);
+        Assert.Equal([AppA.ToString(), AppB.ToString()], daily.Select(d => d.Item2));
     }
 
     [Fact]

@@ -39,6 +39,22 @@ public class AnalysisDataTests
     }
 
     [Fact]
+    public async Task Cancelling_after_the_save_has_returned_stops_the_streaming()
+    {
+        await using var host = await PluginHost.StartAsync();
+        using var caller = new CancellationTokenSource();
+        var saved = new TaskCompletionSource();
+        var streamed = new ConcurrentQueue<StreamedDataEventArgs>();
+        host.Plugin.DataStreamed += (_, e) => { saved.Task.Wait(); streamed.Enqueue(e); caller.Cancel(); };
+
+        await host.Plugin.SaveAnalysisDatatypeAsync(Cpu, [For(Item(NewItemId(), Noon), Client1), For(Item(NewItemId(), Noon), Client1)], caller.Token);
+        saved.SetResult();
+
+        await Task.Delay(TimeSpan.FromSeconds(1));
+        Assert.Single(streamed);
+    }
+
+    [Fact]
     public async Task Saving_nothing_or_a_row_the_store_refuses_adds_no_row()
     {
         await using var host = await PluginHost.StartAsync();
